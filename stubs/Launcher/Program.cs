@@ -1,0 +1,39 @@
+// Stand-in for the game's executable: boots the main menu, loads the plugins through BepInEx's
+// chainloader, runs frames (the menu's or the session's Tick, then each component's Update) until the
+// game quits or the frame limit, then destroys every object, as Unity does at shutdown.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using Game.Orchestration;
+using UnityEngine;
+
+var arguments = Environment.GetCommandLineArgs();
+string Option(string name) => arguments.LastOrDefault(arg => arg.StartsWith(name + "=", StringComparison.Ordinal))?[(name.Length + 1)..];
+
+GameEnvironmentManager.DataPath = Path.GetFullPath(Option("--game-data") ?? GameEnvironmentManager.DataPath);
+var frames = int.Parse(Option("--frames") ?? "20000");
+var sandboxPath = Option("--new-sandbox");
+var navigator = new GameFlowNavigator();
+Console.Out.WriteLine($"[launcher] game {Application.version}, data in {GameEnvironmentManager.DataPath}");
+Chainloader.Start(AppContext.BaseDirectory, new GameObject("BepInEx_Manager"));
+if (sandboxPath != null)
+    navigator.LoadSession(new GameStartOptionsNewGame(Guid.NewGuid().ToString("D"), int.Parse(Option("--sandbox-platforms") ?? "1")));
+
+var frame = 0;
+for (; frame < frames && !Application.IsQuitting; frame++)
+{
+    navigator.Frame(1 / 60f);
+    if (sandboxPath != null && navigator.Session is { Ticks: 1 } session)
+    {
+        session.TrySaveTo(Path.GetFullPath(sandboxPath), false);
+        Console.Out.WriteLine($"[launcher] new sandbox saved to {Path.GetFullPath(sandboxPath)}");
+        sandboxPath = null;
+        Application.Quit();
+    }
+    GameObject.UpdateAll();
+}
+Console.Out.WriteLine(Application.IsQuitting ? $"[launcher] quit after {frame} frames" : $"[launcher] frame limit {frames} reached");
+GameObject.DestroyAll();
+Console.Out.WriteLine($"[launcher] objects destroyed; {HarmonyLib.Harmony.GetAllPatchedMethods()
+    .Count(method => HarmonyLib.Harmony.GetPatchInfo(method)?.Owners.Count > 0)} methods still patched");

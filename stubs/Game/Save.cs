@@ -56,7 +56,7 @@ public sealed class SaveFileAccessor(ILogger logger)
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void WriteToStream(Stream stream, IReadOnlyDictionary<string, string> blobs)
     {
-        using var zip = new ZipOutputStream(stream);
+        using var zip = new ZipOutputStream(stream) { IsStreamOwner = false };
         foreach (var (name, text) in blobs)
         {
             zip.PutNextEntry(new ZipEntry(name));
@@ -71,7 +71,11 @@ public sealed class SaveFileAccessor(ILogger logger)
     {
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
         var partial = path + ".partial";
-        using (var file = File.Create(partial)) WriteToStream(file, blobs);
+        using (var file = File.Create(partial))
+        {
+            WriteToStream(file, blobs);
+            file.Flush(true);
+        }
         File.Move(partial, path, true);
         _logger.Info($"saved {path}");
     }

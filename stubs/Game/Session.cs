@@ -357,7 +357,7 @@ public sealed class GameSessionOrchestrator(IGameFlowNavigator navigator)
         serializers.Simulation.Deserialize(new SimulationRestore(reader.Blobs, Simulator));
     }
 
-    /// <summary>Platforms in a row along x from the origin chunk; platform i carries a belt run of i + 2 belts.</summary>
+    /// <summary>Platforms in a row along x from the origin chunk; platform i holds i + 2 belts in rows of 16.</summary>
     private void CreateSandbox(int platforms)
     {
         for (var i = 0; i < platforms; i++)
@@ -366,9 +366,9 @@ public sealed class GameSessionOrchestrator(IGameFlowNavigator navigator)
                 new GlobalChunkTransform(new GlobalChunkCoordinate(i, 0, 0), GridRotation.NoRotate), null);
             using (MapModel.StartBunchEdit())
             {
-                for (var belt = 0; belt < i + 2; belt++)
+                for (var belt = 0; belt < Math.Min(i + 2, 16 * 16); belt++)
                     MapModel.CreateBuilding(Mode.Buildings.ForwardBelt, new GlobalTileTransform(
-                        island.Position.ToOrigin_G() + new TileVector(3 + belt, 10), GridRotation.NoRotate), null);
+                        island.Position.ToOrigin_G() + new TileVector(2 + belt % 16, 2 + belt / 16), GridRotation.NoRotate), null);
             }
         }
     }

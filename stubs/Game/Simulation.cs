@@ -165,6 +165,8 @@ namespace Game.Core.Map.Simulation.Clustering
 
         public Ticks SimulationTime { get; private set; }
         public IReadOnlyList<SimulationCluster> Clusters => _Clusters;
+        /// <summary>How many batches the graph has closed.</summary>
+        public int Batches { get; private set; }
 
         internal void StartBunchEdit() => _bunchEdit = true;
 
@@ -180,6 +182,7 @@ namespace Game.Core.Map.Simulation.Clustering
         public void FinalizeBunchEditMode()
         {
             _bunchEdit = false;
+            Batches++;
             foreach (var node in _NewNodes)
             {
                 PrepareClustersConnectableToNewNodeForModification(node);

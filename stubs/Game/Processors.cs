@@ -400,7 +400,7 @@ public sealed class EntityPlacementRunner(MapModel map, PlayerActionManager acti
         CurrentPlacementData?.Dispose();
         CurrentPlacementData = null;
         LazyStagingPlacementMap.Clear();
-        Drawer.UpdatePlacementDataForAllDrawers(null, null);
+        using (var empty = new FlatPlacementData(Logger)) Drawer.UpdatePlacementDataForAllDrawers(empty, placer.PlacementInput);
         PlacementChanged?.Invoke();
     }
 

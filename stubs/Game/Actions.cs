@@ -50,6 +50,8 @@ public sealed class PlayerActionManager(Player player)
     private int _pendingUndo, _pendingRedo;
 
     public Player Owner => Player;
+    /// <summary>Actions run so far, undo and redo included.</summary>
+    public int Executed { get; private set; }
     public bool CanUndo() => _Undo.Count > _pendingUndo;
     public bool CanRedo() => _Redo.Count > _pendingRedo;
     public void ScheduleUndo() => _pendingUndo++;
@@ -86,6 +88,7 @@ public sealed class PlayerActionManager(Player player)
     public bool ExecuteActionImmediately_INTERNAL(IPlayerAction action, out IPlayerAction reverse)
     {
         reverse = action.IsPossible(Player.InteractionMode) ? action.Execute(Player.InteractionMode) : null;
+        if (reverse != null) Executed++;
         return reverse != null;
     }
 }

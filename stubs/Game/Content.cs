@@ -77,14 +77,19 @@ namespace Game.Content.BuildingPath
             foreach (var building in path.Buildings) PathByPosition[building.Transform.Position] = path;
         }
 
-        /// <summary>Takes the building out of its path; the belts left on either side are joined again.</summary>
+        /// <summary>Takes the building out of its path; the belts left on either side become a path each.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RemoveBuildingFromPath(BuildingInstance building)
         {
             if (!PathByPosition.TryGetValue(building.Transform.Position, out var path)) return;
             DeletePath(path);
-            foreach (var rest in path.Buildings)
-                if (rest.Model != building.Model) AddToPath(rest);
+            var index = path.Buildings.FindIndex(item => item.Model == building.Model);
+            foreach (var part in new[] { path.Buildings.Take(index), path.Buildings.Skip(index + 1) })
+            {
+                var rest = new TPath();
+                rest.Buildings.AddRange(part);
+                if (rest.Buildings.Count > 0) Register(rest);
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -12,13 +12,22 @@ namespace Game.Core.Rendering.Islands.Chunks
     {
         private bool _valid;
         public GlobalChunkCoordinate Chunk { get; } = chunk;
+        /// <summary>Clears since the counts were reset, and the drawers they hit.</summary>
         public static long Clears { get; private set; }
+        public static HashSet<IslandChunkStaticBuildingsDrawer> Cleared { get; } = new();
         public static long Rebuilds { get; private set; }
+
+        public static void ResetCounts()
+        {
+            Clears = 0;
+            Cleared.Clear();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClearCache()
         {
             Clears++;
+            Cleared.Add(this);
             _valid = false;
         }
 

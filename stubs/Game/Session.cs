@@ -315,6 +315,7 @@ public sealed class GameSessionOrchestrator(IGameFlowNavigator navigator)
     public ResearchUnlockProgressManager ResearchProgress => Research;
     public string Uid => SavegameOptionsManager?.Uid;
     public long Ticks { get; private set; }
+    private bool _checkGraph;
 
     public void Init(GameStartOptions options)
     {
@@ -405,9 +406,26 @@ public sealed class GameSessionOrchestrator(IGameFlowNavigator navigator)
         Ticks++;
         Input.Update([], [], default, default, deltaTime, null);
         Simulator.Update();
-        FinalizeLogicUpdate();
+        if (_checkGraph)
+        {
+            _checkGraph = false;
+            var problems = Simulator.Graph.Check();
+            Logger.Info(problems.Count == 0
+                ? $"graph after the edit: {Simulator.Graph.Clusters.Count} clusters, each ordered as a fresh recompute, none empty"
+                : "graph after the edit: " + string.Join("; ", problems));
+        }
         SetupPredictions(Simulator, PredictionLayout, deltaTime);
         StartPredictionUpdate(PredictionLayout, deltaTime);
+        var (executed, islands, buildings) = (PlayerActions.Executed, MapModel.IslandCount, MapModel.BuildingCount);
+        Game.Core.Rendering.Islands.Chunks.IslandChunkStaticBuildingsDrawer.ResetCounts();
+        FinalizeLogicUpdate();
+        if (PlayerActions.Executed != executed)
+        {
+            _checkGraph = true;
+            Logger.Info($"edit: platforms {islands} to {MapModel.IslandCount}, buildings {buildings} to {MapModel.BuildingCount}; " +
+                        $"chunk drawers cleared {Game.Core.Rendering.Islands.Chunks.IslandChunkStaticBuildingsDrawer.Clears} times " +
+                        $"over {Game.Core.Rendering.Islands.Chunks.IslandChunkStaticBuildingsDrawer.Cleared.Count} drawers");
+        }
         PlayerInteractionOrchestrator.Runner.Update(Input, Viewport);
         HUD.OnGameUpdate(Input, deltaTime);
         DrawManager.DrawMap();

@@ -157,14 +157,13 @@ namespace Game.Core.Map.Simulation.Clustering
     public sealed class SimulationGraph
     {
         private bool UpdateClustersBeforeModification = true;
-        private readonly List<SimulationCluster> _Clusters = new();
+        private readonly HashSet<SimulationCluster> _Clusters = new();
         private readonly Dictionary<GlobalTileCoordinate, SimulationNode> _NodesByTile = new();
         private readonly List<SimulationNode> _NewNodes = new();
-        private readonly HashSet<SimulationCluster> _Modified = new();
         private bool _bunchEdit;
 
         public Ticks SimulationTime { get; private set; }
-        public IReadOnlyList<SimulationCluster> Clusters => _Clusters;
+        public IReadOnlyCollection<SimulationCluster> Clusters => _Clusters;
         /// <summary>How many batches the graph has closed.</summary>
         public int Batches { get; private set; }
 
@@ -177,24 +176,21 @@ namespace Game.Core.Map.Simulation.Clustering
             if (!_bunchEdit) FinalizeBunchEditMode();
         }
 
-        /// <summary>Links the nodes added since the batch began, then brings changed clusters up to date.</summary>
+        /// <summary>
+        /// Prepares the clusters next to each node added since the batch began, then links the nodes.
+        /// The clusters they join are ordered again before they next update.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FinalizeBunchEditMode()
         {
             _bunchEdit = false;
             Batches++;
-            foreach (var node in _NewNodes)
-            {
-                PrepareClustersConnectableToNewNodeForModification(node);
-                Link(node);
-            }
+            foreach (var node in _NewNodes) PrepareClustersConnectableToNewNodeForModification(node);
+            foreach (var node in _NewNodes) Link(node);
             _NewNodes.Clear();
-            foreach (var cluster in _Modified)
-                if (_Clusters.Contains(cluster)) PrepareClusterForUpdate(cluster);
-            _Modified.Clear();
         }
 
-        /// <summary>Brings each cluster that the new node will join up to date before it changes.</summary>
+        /// <summary>Brings each cluster that the new node will join up to date and orders it afresh.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PrepareClustersConnectableToNewNodeForModification(SimulationNode node)
         {
@@ -205,7 +201,9 @@ namespace Game.Core.Map.Simulation.Clustering
                 var cluster = neighbor.Cluster;
                 if (UpdateClustersBeforeModification && SimulationTime > cluster.ClusterTime)
                     cluster.ClusterTime = SimulationTime;
-                PrepareClusterForUpdate(cluster);
+                cluster.RecomputeUpdateOrder(out var order);
+                cluster.IndexUpdateOrderAndSetCluster(order);
+                cluster.RecomputeChunks();
             }
         }
 
@@ -238,7 +236,6 @@ namespace Game.Core.Map.Simulation.Clustering
                 else if (other != cluster) Merge(cluster, other);
             }
             if (cluster == null) CreateCluster(SimulationTime).AddNodeFast(node);
-            _Modified.Add(node.Cluster);
         }
 
         private void Merge(SimulationCluster into, SimulationCluster from)
@@ -267,7 +264,10 @@ namespace Game.Core.Map.Simulation.Clustering
             if (!cluster.HasValidChunks) cluster.RecomputeChunks();
         }
 
-        /// <summary>Unlinks the node and drops its cluster once no node is left in it.</summary>
+        /// <summary>
+        /// Unlinks the node and drops its cluster once no node is left in it. What is left of the
+        /// cluster is ordered again before it next updates.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ExecuteRemove(SimulationNode node)
         {
@@ -283,13 +283,7 @@ namespace Game.Core.Map.Simulation.Clustering
             }
             var cluster = node.Cluster;
             cluster.RemoveNode(node);
-            if (IsClusterEmpty(cluster))
-            {
-                _Clusters.Remove(cluster);
-                _Modified.Remove(cluster);
-            }
-            else if (_bunchEdit) _Modified.Add(cluster);
-            else PrepareClusterForUpdate(cluster);
+            if (IsClusterEmpty(cluster)) _Clusters.Remove(cluster);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -300,11 +294,34 @@ namespace Game.Core.Map.Simulation.Clustering
             return true;
         }
 
-        /// <summary>One simulation step: every cluster catches up to the new time.</summary>
+        /// <summary>One simulation step: every cluster is ordered if it has to be, then catches up to the new time.</summary>
         internal void Advance()
         {
             SimulationTime += 1;
-            foreach (var cluster in _Clusters) cluster.ClusterTime = SimulationTime;
+            foreach (var cluster in _Clusters)
+            {
+                if (!cluster.HasValidUpdateOrder || !cluster.HasValidChunks) PrepareClusterForUpdate(cluster);
+                cluster.ClusterTime = SimulationTime;
+            }
+        }
+
+        /// <summary>
+        /// The game's own consistency check: no empty cluster, each node indexed in its cluster, and each
+        /// cluster's order the same as a fresh recompute. Returns the problems found.
+        /// </summary>
+        public List<string> Check()
+        {
+            var problems = new List<string>();
+            foreach (var cluster in _Clusters)
+            {
+                var nodes = cluster.Nodes;
+                if (nodes.All(node => node == null)) problems.Add("an empty cluster");
+                else if (nodes.Select((node, index) => node?.UpdateIndex == index && node.Cluster == cluster).Any(ok => !ok))
+                    problems.Add("a cluster with a stale index");
+                else if (cluster.RecomputeUpdateOrder(out var order) != nodes.Count || !order.SequenceEqual(nodes))
+                    problems.Add($"a cluster of {nodes.Count} nodes whose order differs from a fresh recompute");
+            }
+            return problems;
         }
     }
 }

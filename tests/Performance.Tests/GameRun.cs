@@ -47,6 +47,10 @@ internal sealed class GameRun
         return this;
     }
 
+    /// <summary>The calls that a timing line gives for a stage.</summary>
+    internal static int Calls(string line, string stage) =>
+        int.Parse(System.Text.RegularExpressions.Regex.Match(line, stage + @" [\d.]+ 毫秒 (\d+) 次").Groups[1].Value);
+
     internal string[] Lines(string part) => Log.Split('\n').Where(line => line.Contains(part)).ToArray();
 
     internal string Line(string part) => Lines(part).FirstOrDefault() ?? throw new Xunit.Sdk.XunitException(

@@ -13,9 +13,6 @@ namespace Performance.Tests;
 /// <summary>Jobs 3 to 7: the load benchmark, the save check, save compression, the wait at quit, load batches.</summary>
 public class SaveLoadTests
 {
-    private static int Batches(string line, string stage) =>
-        int.Parse(Regex.Match(line, stage + @" [\d.]+ 毫秒 (\d+) 次").Groups[1].Value);
-
     [Fact]
     public void Two_saves_are_loaded_and_counted_then_the_benchmark_returns_to_the_menu()
     {
@@ -87,9 +84,9 @@ public class SaveLoadTests
         var batched = game.Line("[timing] InitWorld");
         game.Start("--frames=400", "--jallelio-perf-save=A.spz2", "--jallelio-perf-original-load-batches");
         var original = game.Line("[timing] InitWorld");
-        Assert.Equal(1, Batches(batched, "FinishSimulatorBatch"));
-        Assert.Equal(1, Batches(batched, "FinishGraphBatch"));
-        Assert.Equal(6, Batches(original, "FinishSimulatorBatch"));
+        Assert.Equal(1, GameRun.Calls(batched, "FinishSimulatorBatch"));
+        Assert.Equal(1, GameRun.Calls(batched, "FinishGraphBatch"));
+        Assert.Equal(6, GameRun.Calls(original, "FinishSimulatorBatch"));
         game.Line("平台 6，建筑 27。");
     }
 

@@ -29,7 +29,7 @@ public class StartTests
         game.NewSave("new.spz2", platforms: 2);
         var start = game.Line("[timing] InitWorld 在游戏更新之外");
         Assert.Contains("FinishSimulatorBatch", start);
-        Assert.Contains("RecomputeClusterOrder", start);
+        Assert.Contains("PrepareNeighborClusters", start);
         Assert.DoesNotContain("ExecuteActions 已接入", game.Log);
     }
 

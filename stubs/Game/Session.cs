@@ -479,6 +479,8 @@ public sealed class GameSessionOrchestrator(IGameFlowNavigator navigator)
     {
         if (IsDisposed) return;
         IsDisposed = true;
+        if (IsInitialized)
+            Logger.Info($"session {Uid} ended; signal network part searches that began at an empty port: {Simulator.Signals.EmptyPortSearches}");
         HUD?.Dispose();
         BlueprintLibrary?.Dispose();
     }

@@ -34,6 +34,7 @@ for (; frame < frames && !Application.IsQuitting; frame++)
     GameObject.UpdateAll();
 }
 Console.Out.WriteLine(Application.IsQuitting ? $"[launcher] quit after {frame} frames" : $"[launcher] frame limit {frames} reached");
+navigator.Session?.Dispose();
 GameObject.DestroyAll();
 Console.Out.WriteLine($"[launcher] objects destroyed; {HarmonyLib.Harmony.GetAllPatchedMethods()
     .Count(method => HarmonyLib.Harmony.GetPatchInfo(method)?.Owners.Count > 0)} methods still patched");

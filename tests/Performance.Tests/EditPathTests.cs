@@ -64,6 +64,7 @@ public class EditPathTests
             Assert.Equal(40, GameRun.Calls(line, "RemoveMapIsland"));
         }
         Assert.All(game.Lines("edit: platforms"), line => Assert.Contains("cleared 40 times over 40 drawers", line));
+        Assert.Matches(@"批量注销了 [1-9]\d* 条传送带路径，共 \d+ 格", game.Log);
     }
 
     [Theory]

@@ -13,6 +13,8 @@ string Option(string name) => arguments.LastOrDefault(arg => arg.StartsWith(name
 
 GameEnvironmentManager.DataPath = Path.GetFullPath(Option("--game-data") ?? GameEnvironmentManager.DataPath);
 var frames = int.Parse(Option("--frames") ?? "20000");
+var frameTicks = Option("--fps") is { } fps ? System.Diagnostics.Stopwatch.Frequency / int.Parse(fps) : 0;
+var clock = System.Diagnostics.Stopwatch.StartNew();
 var sandboxPath = Option("--new-sandbox");
 var navigator = new GameFlowNavigator();
 Console.Out.WriteLine($"[launcher] game {Application.version}, data in {GameEnvironmentManager.DataPath}");
@@ -32,6 +34,9 @@ for (; frame < frames && !Application.IsQuitting; frame++)
         Application.Quit();
     }
     GameObject.UpdateAll();
+    // With a frame rate cap, each frame waits out the rest of its share of the second.
+    var wait = (frame + 1) * frameTicks - clock.ElapsedTicks;
+    if (wait > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds((double)wait / System.Diagnostics.Stopwatch.Frequency));
 }
 Console.Out.WriteLine(Application.IsQuitting ? $"[launcher] quit after {frame} frames" : $"[launcher] frame limit {frames} reached");
 navigator.Session?.Dispose();

@@ -197,7 +197,15 @@ public sealed class BlueprintLibrary(IBlueprintImporter importer) : IBlueprintLi
         Directory.CreateDirectory(path);
         RootEntry = TryScanDirectory(path, 0, out var root) ? root : new BlueprintLibraryFolder("", path, []);
         DeserializeBlueprintToolbarUnsafe();
+        var entries = Flatten(RootEntry).ToArray();
+        var blueprints = entries.OfType<BlueprintLibraryEntry>().ToArray();
+        Logger.Info($"read {blueprints.Length} blueprints in {entries.Length - blueprints.Length} folders: " +
+                    string.Join(", ", blueprints.Select(entry => $"{Path.GetRelativePath(path, entry.SourcePath)} " +
+                        $"({(entry.Blueprint as AnnotatedIslandBlueprint)?.IslandBlueprint.BuildingCount ?? 0} buildings)")));
     }
+
+    private static IEnumerable<IBlueprintLibraryEntry> Flatten(BlueprintLibraryFolder folder) =>
+        folder.Children.SelectMany(child => child is BlueprintLibraryFolder sub ? Flatten(sub).Prepend(sub) : [child]);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryScanDirectory(string path, int depth, out BlueprintLibraryFolder folder)

@@ -16,6 +16,9 @@ var frames = int.Parse(Option("--frames") ?? "20000");
 var frameTicks = Option("--fps") is { } fps ? System.Diagnostics.Stopwatch.Frequency / int.Parse(fps) : 0;
 var clock = System.Diagnostics.Stopwatch.StartNew();
 var sandboxPath = Option("--new-sandbox");
+// The system clipboard outlives the game: it is kept in a file of the game's data between runs.
+var clipboard = Path.Combine(GameEnvironmentManager.DataPath, "clipboard.txt");
+if (File.Exists(clipboard)) GUIUtility.systemCopyBuffer = File.ReadAllText(clipboard);
 var navigator = new GameFlowNavigator();
 Console.Out.WriteLine($"[launcher] game {Application.version}, data in {GameEnvironmentManager.DataPath}");
 Chainloader.Start(AppContext.BaseDirectory, new GameObject("BepInEx_Manager"));
@@ -41,5 +44,7 @@ for (; frame < frames && !Application.IsQuitting; frame++)
 Console.Out.WriteLine(Application.IsQuitting ? $"[launcher] quit after {frame} frames" : $"[launcher] frame limit {frames} reached");
 navigator.Session?.Dispose();
 GameObject.DestroyAll();
+Directory.CreateDirectory(GameEnvironmentManager.DataPath);
+File.WriteAllText(clipboard, GUIUtility.systemCopyBuffer);
 Console.Out.WriteLine($"[launcher] objects destroyed; {HarmonyLib.Harmony.GetAllPatchedMethods()
     .Count(method => HarmonyLib.Harmony.GetPatchInfo(method)?.Owners.Count > 0)} methods still patched");

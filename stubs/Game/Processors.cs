@@ -59,14 +59,19 @@ namespace Game.Interaction.EntitiesPlacement.BlueprintPlacement
     /// <summary>Expands each copy of the blueprint in the dragged range into platforms and their buildings.</summary>
     public sealed class IslandBlueprintProcessor(IslandBlueprint blueprint) : IPlacementProcessor
     {
-        /// <summary>Copies in the dragged range: whole blueprint lengths on each axis, plus one.</summary>
-        public static int CountCopies(BlueprintPlacementInput<GlobalChunkCoordinate> input, ChunkDimensions dimensions)
+        /// <summary>Copies in the dragged range on each axis: whole blueprint lengths, plus one.</summary>
+        private static ChunkVector Copies(BlueprintPlacementInput<GlobalChunkCoordinate> input, ChunkDimensions dimensions)
         {
             var span = input.EndPosition - input.StartPosition;
             var rotated = input.Rotation is GridRotation.RotateCW or GridRotation.RotateCCW;
-            return (Math.Abs(span.x) / (rotated ? dimensions.y : dimensions.x) + 1) *
-                   (Math.Abs(span.y) / (rotated ? dimensions.x : dimensions.y) + 1) *
-                   (Math.Abs(span.z) / dimensions.z + 1);
+            return new(Math.Abs(span.x) / (rotated ? dimensions.y : dimensions.x) + 1,
+                Math.Abs(span.y) / (rotated ? dimensions.x : dimensions.y) + 1, Math.Abs(span.z) / dimensions.z + 1);
+        }
+
+        public static int CountCopies(BlueprintPlacementInput<GlobalChunkCoordinate> input, ChunkDimensions dimensions)
+        {
+            var copies = Copies(input, dimensions);
+            return copies.x * copies.y * copies.z;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -82,8 +87,7 @@ namespace Game.Interaction.EntitiesPlacement.BlueprintPlacement
             var rotated = input.Rotation is GridRotation.RotateCW or GridRotation.RotateCCW;
             var step = new ChunkVector(Math.Sign(span.x) * (rotated ? dimensions.y : dimensions.x),
                 Math.Sign(span.y) * (rotated ? dimensions.x : dimensions.y), Math.Sign(span.z) * dimensions.z);
-            var counts = new ChunkVector(Math.Abs(span.x) / (rotated ? dimensions.y : dimensions.x) + 1,
-                Math.Abs(span.y) / (rotated ? dimensions.x : dimensions.y) + 1, Math.Abs(span.z) / dimensions.z + 1);
+            var counts = Copies(input, dimensions);
             var copy = 0;
             for (var z = 0; z < counts.z; z++)
             for (var y = 0; y < counts.y; y++)

@@ -29,15 +29,7 @@ namespace Core.Events
     {
         private readonly List<Action> _handlers = new();
         public void Register(Action handler) => _handlers.Add(handler);
-        public void Unregister(Action handler) => _handlers.Remove(handler);
         public void Invoke() { foreach (var handler in _handlers.ToArray()) handler(); }
-    }
-
-    public sealed class MultiRegisterEvent<T>
-    {
-        private readonly List<Action<T>> _handlers = new();
-        public void Register(Action<T> handler) => _handlers.Add(handler);
-        public void Invoke(T value) { foreach (var handler in _handlers.ToArray()) handler(value); }
     }
 }
 

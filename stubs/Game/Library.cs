@@ -319,7 +319,6 @@ public sealed class HUDBlueprintLibraryNavEntry(IBlueprintLibraryEntry entry)
     private readonly Image UIFolderIcon = new();
     private readonly Sprite UISpriteFolder = SpriteFolder;
 
-    public Sprite Icon => UIFolderIcon.sprite;
     public BlueprintIcon? BlueprintIcon { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -64,7 +64,6 @@ namespace Game.Interaction
     public sealed class BaseMapInteractionMode(ResearchUnlockProgressManager progress) : IInteractionMode
     {
         private readonly ResearchUnlockProgressManager Progress = progress;
-        public ResearchUnlockProgressManager Research => Progress;
         public bool AllowBlueprints(Player player) => true;
     }
 

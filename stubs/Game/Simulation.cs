@@ -9,9 +9,8 @@ using Game.Core.Map.Simulation.Clustering;
 
 namespace Game.Core.Simulation
 {
-    public readonly record struct Ticks(long Value) : IComparable<Ticks>
+    public readonly record struct Ticks(long Value)
     {
-        public int CompareTo(Ticks other) => Value.CompareTo(other.Value);
         public static bool operator >(Ticks a, Ticks b) => a.Value > b.Value;
         public static bool operator <(Ticks a, Ticks b) => a.Value < b.Value;
         public static Ticks operator +(Ticks a, long b) => new(a.Value + b);

@@ -131,19 +131,25 @@ internal static class TimingProbe
     {
         long elapsed = Stopwatch.GetTimestamp() - __state;
         bool outermost = --_depth == 0;
+        bool inTick = _inTick;
+        Totals? inside = _outside;
+        if (outermost)
+        {
+            // The end of the outermost call closes the tick, or the work outside one.
+            _inTick = false;
+            _outside = null;
+        }
         if (!Stages.TryGetValue(__originalMethod, out Stage stage))
         {
             return;
         }
 
-        if (_inTick)
+        if (inTick)
         {
             lock (Gate)
             {
                 CurrentTick.Add(stage, elapsed);
             }
-            // Tick is the outermost call of its thread, so its end closes the tick.
-            _inTick = !outermost;
             return;
         }
 
@@ -153,8 +159,6 @@ internal static class TimingProbe
             return;
         }
 
-        Totals? inside = _outside;
-        _outside = null;
         string details = inside == null ? "" : $"其中 {inside.Describe()}。";
         Log?.LogInfo($"[timing] {stage} 在游戏更新之外用时 {Milliseconds(elapsed):F2} 毫秒。{details}");
     }

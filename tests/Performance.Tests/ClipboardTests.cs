@@ -55,6 +55,35 @@ public class ClipboardTests
         }
     }
 
+    [Theory]
+    [InlineData("Foundation_1x1")]
+    [InlineData("Nowhere")]
+    public void The_plugins_platform_writer_builds_what_the_games_writer_builds_and_falls_back_to_it(string platform)
+    {
+        var importer = new Game.Core.Blueprint.Importer.BlueprintImporter(new GameMode());
+        IAnnotatedBlueprint Write(bool plugin)
+        {
+            importer.Disassembler.TryDisassembleBlueprint(
+                EditPathTests.RowOfPlatforms(3).Replace("island Foundation_1x1 2 ", $"island {platform} 2 "),
+                out var content, out _, out _, out _);
+            var candidate = LibraryBlueprintFile.ReadCandidate(importer.Deserializer, content);
+            try
+            {
+                return plugin ? PlatformBlueprintWriter.Write(importer.Writer, candidate, EmptyBlueprintMetadata.Instance)
+                    : importer.Writer.Write(candidate, EmptyBlueprintMetadata.Instance);
+            }
+            catch (BlueprintException)
+            {
+                return null;
+            }
+        }
+
+        var exporter = new Game.Core.Blueprint.Exporter.BlueprintExporter();
+        Assert.Equal(Write(false) is { } game ? exporter.Export(game) : null,
+            Write(true) is { } plugin ? exporter.Export(plugin) : null);
+        Assert.Equal(platform == "Foundation_1x1", Write(true) != null);
+    }
+
     /// <summary>A session in this process, for the rules no launch option reaches.</summary>
     private static void InSession(Action<GameSessionOrchestrator, HUDBlueprintHistory> test, Action<Harmony> install)
     {

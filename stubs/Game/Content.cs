@@ -14,13 +14,11 @@ namespace Game.Content.BuildingPath
     }
 
     /// <summary>Joins buildings whose output feeds the next one's input into one path per run.</summary>
-    public abstract class BuildingPathSimulationSystem<TPath, TInput, TOutput>(IReadOnlyMapLayout layout)
-        : IBuildingTenantSimulationSystem
+    public abstract class BuildingPathSimulationSystem<TPath, TInput, TOutput> : IBuildingTenantSimulationSystem
         where TPath : BuildingPathSimulation, new()
         where TInput : BuildingConnector
         where TOutput : BuildingConnector
     {
-        protected readonly IReadOnlyMapLayout Layout = layout;
         protected readonly Dictionary<GlobalTileCoordinate, TPath> PathByPosition = new();
 
         public bool TryGetPath(GlobalTileCoordinate tile, out ISimulation path)
@@ -119,12 +117,9 @@ namespace Game.Content.BuildingPath.Simulation
         public override void Deserialize(string data) => Slot0.Item = data == null ? null : new ShapeItem(new ShapeId(data));
     }
 
-    public sealed class ConveyorSimulationSystem(IReadOnlyMapLayout layout)
-        : BuildingPathSimulationSystem<ConnectableConveyorSimulation, BuildingItemInput, BuildingItemOutput>(layout);
-}
+    public sealed class ConveyorSimulationSystem
+        : BuildingPathSimulationSystem<ConnectableConveyorSimulation, BuildingItemInput, BuildingItemOutput>;
 
-namespace Game.Content.BuildingPath.Simulation
-{
     /// <summary>Wires joined through facing junctions. A changed network is replaced, never edited.</summary>
     public sealed class ConnectableSignalNetwork : ISimulation, IDisposable
     {
@@ -175,7 +170,7 @@ namespace Game.Content.BuildingPath.Simulation
             return false;
         }
 
-        internal static bool FacesBack(BuildingInstance wire, GlobalTileCoordinate position)
+        private static bool FacesBack(BuildingInstance wire, GlobalTileCoordinate position)
         {
             var transform = wire.Transform;
             return ((BuildingDefinition)wire.Definition).ConnectorData.BuildingConnectorsOfType<BuildingSignalJunction>()
@@ -213,14 +208,15 @@ public sealed class SignalNetworkSystem : IBuildingTenantSimulationSystem
     public void BuildingWasAdded(in BuildingInstance building, IReadOnlyMapLayout layout)
     {
         var wires = new List<BuildingInstance> { building };
-        foreach (var pivot in Junctions(building))
+        var junctions = Junctions(building);
+        foreach (var pivot in junctions)
         {
             if (!NetworkByPosition.TryGetValue(pivot.Position + pivot.Direction, out var network) ||
                 !network.TryGetConnectedJunction(pivot, out _) || network.IsDisposed) continue;
             wires.AddRange(network.Wires);
             Replace(network);
         }
-        if (Junctions(building).Count > 0) Add(new ConnectableSignalNetwork(wires));
+        if (junctions.Count > 0) Add(new ConnectableSignalNetwork(wires));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -307,11 +307,7 @@ public sealed class GameSessionOrchestrator(IGameFlowNavigator navigator)
 
     public DataSerializers DataSerializers { get; } = new();
     public Game.Core.Rendering.Viewport Viewport { get; } = new();
-    public MapModel Map => MapModel;
-    public Simulator SessionSimulator => Simulator;
-    public LazyEventMapLayout Predictions => PredictionLayout;
     public PlayerInteractionOrchestrator Interaction => PlayerInteractionOrchestrator;
-    public ResearchUnlockProgressManager ResearchProgress => Research;
     public string Uid => SavegameOptionsManager?.Uid;
     public long Ticks { get; private set; }
     private bool _checkGraph;

@@ -346,7 +346,7 @@ public class Simulator
     public Simulator(IReadOnlyMapLayout layout, GameMode mode)
     {
         Layout = layout;
-        Conveyors = new ConveyorSimulationSystem(layout);
+        Conveyors = new ConveyorSimulationSystem();
         Signals = new SignalNetworkSystem();
         _TenantSystems = [Signals];
         _PathSystems.Add(mode.Buildings.ForwardBelt, Conveyors);

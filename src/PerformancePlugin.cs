@@ -108,7 +108,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
         (Stage.RemoveMapIsland, "Map, Game.Core.Map", "DeleteIsland", 1),
         (Stage.RemoveMapBuilding, "Map, Game.Core.Map", "DeleteBuilding", 1),
         (Stage.RemoveLayoutBuilding, "MapLayout, Game.Core.Map", "RemoveBuilding", 1),
-        (Stage.NotifyRemovedBuilding, "MapModel, Game.Core.Map.Model",
+        (Stage.NotifyRemovedBuilding, "Game.Core.Map.Model.MapModel, Game.Core.Map.Model",
             "OnBeforeBuildingInstanceRemoved", 2),
         (Stage.UnregisterBuildingSimulation, "Simulator, Game.Core.Map.Simulation",
             "UnregisterBuilding", 2),

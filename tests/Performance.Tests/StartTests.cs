@@ -17,8 +17,7 @@ public class StartTests
         game.Line("[blueprint library] 已启用按需读取");
         Assert.Empty(game.Lines("未能启用"));
         Assert.Empty(game.Lines("失败"));
-        // The stand-in has no step for the game-mode load; no other target is skipped.
-        Assert.Equal(["LoadGameMode"], game.Lines("跳过").Select(line => line.Split("跳过 ")[1].Split('。')[0]));
+        OnlyTheGameModeLoadIsSkipped(game);
         game.Line("0 methods still patched");
     }
 
@@ -42,5 +41,11 @@ public class StartTests
         game.Line("ExecuteActions 已接入");
         game.Line("UnregisterSignalBuilding 已接入");
         game.Line("QueuePlacement 已接入");
+        game.Line("NotifyRemovedBuilding 已接入");
+        OnlyTheGameModeLoadIsSkipped(game);
     }
+
+    /// <summary>The stand-in has no step for the game-mode load (stubs/README.md); no other target is skipped.</summary>
+    private static void OnlyTheGameModeLoadIsSkipped(GameRun game) =>
+        Assert.Equal(["LoadGameMode"], game.Lines("跳过").Select(line => line.Split("跳过 ")[1].Split('。')[0]));
 }

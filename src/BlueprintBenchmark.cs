@@ -383,6 +383,9 @@ internal sealed class BlueprintBenchmark {
         if (_asyncPreview) {
             var file = new LibraryBlueprintFile(_blueprintPath, importer, _log);
             _starter.StartBlueprintPlacement(file.Entry.Blueprint);
+            if (_runner.TryGetCurrentPlacer(out var filePlacer)) {
+                SetUpCursor(session.Viewport, filePlacer);
+            }
             return;
         }
         var json = File.ReadAllText(_blueprintPath);

@@ -44,7 +44,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public void A_large_blueprint_is_read_in_the_background_and_placed_after_its_preview_appears()
+    public void A_large_blueprint_is_read_in_the_background_and_placed_after_its_preview_appears_a_small_one_at_once()
     {
         var game = WithLibrary();
         game.Start("--frames=2000", "--jallelio-perf-save=S.spz2", "--jallelio-perf-async-blueprint-preview",
@@ -53,6 +53,11 @@ public class LibraryTests
         var updates = int.Parse(Regex.Match(game.Line("点选后经过"), @"经过 (\d+) 次").Groups[1].Value);
         Assert.True(updates >= 2, game.Line("点选后经过"));
         game.Line("[blueprint benchmark] 放置完成，平台 +130，建筑 +10400");
+        // A blueprint under the background size starts its placement at once.
+        game.Start("--frames=2000", "--jallelio-perf-save=S.spz2", "--jallelio-perf-async-blueprint-preview",
+            "--jallelio-perf-blueprint=data/blueprints/F/Small.spz2bp");
+        Assert.Empty(game.Lines("点选后经过"));
+        game.Line("[blueprint benchmark] 放置完成，平台 +2，建筑 +6");
     }
 
     [Fact]

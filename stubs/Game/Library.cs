@@ -201,7 +201,10 @@ public sealed class BlueprintLibrary(IBlueprintImporter importer) : IBlueprintLi
         var blueprints = entries.OfType<BlueprintLibraryEntry>().ToArray();
         Logger.Info($"read {blueprints.Length} blueprints in {entries.Length - blueprints.Length} folders: " +
                     string.Join(", ", blueprints.Select(entry => $"{Path.GetRelativePath(path, entry.SourcePath)} " +
-                        $"({(entry.Blueprint as AnnotatedIslandBlueprint)?.IslandBlueprint.BuildingCount ?? 0} buildings)")));
+                        $"({entry.Blueprint switch {
+                            AnnotatedIslandBlueprint island => island.IslandBlueprint.BuildingCount,
+                            AnnotatedBuildingBlueprint building => building.BuildingBlueprint.BuildingCount,
+                            _ => 0 }} buildings)")));
     }
 
     private static IEnumerable<IBlueprintLibraryEntry> Flatten(BlueprintLibraryFolder folder) =>

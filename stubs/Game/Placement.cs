@@ -378,7 +378,6 @@ namespace Game.Core.Rendering
         {
             public IBuildingDefinition Definition { get; } = definition;
             public GlobalTileTransform Transform { get; } = transform;
-            public PlacementAllowability Status { get; } = status;
         }
 
         public static void Draw(FrameDrawOptions options, List<DrawData> buildings, object material) =>

@@ -363,8 +363,6 @@ public sealed class EntityPlacementRunner(MapModel map, PlayerActionManager acti
     private FlatPlacementData CurrentPlacementData;
     private bool _processed;
 
-    public StagingPlacementMapExtender Staging => LazyStagingPlacementMap;
-
     public bool TryGetCurrentPlacer(out IEntityPlacer placer) => (placer = CurrentPlacer) != null;
 
     public bool TryGetCurrentPlacer(out IEntityPlacer placer, out IPlacementData data)

@@ -8,10 +8,9 @@ using Core.Collections.Disposables;
 
 namespace Game.Core.Rendering.Islands.Chunks
 {
-    public sealed class IslandChunkStaticBuildingsDrawer(GlobalChunkCoordinate chunk) : IDisposable
+    public sealed class IslandChunkStaticBuildingsDrawer : IDisposable
     {
         private bool _valid;
-        public GlobalChunkCoordinate Chunk { get; } = chunk;
         /// <summary>Clears since the counts were reset, and the drawers they hit.</summary>
         public static long Clears { get; private set; }
         public static HashSet<IslandChunkStaticBuildingsDrawer> Cleared { get; } = new();
@@ -48,7 +47,7 @@ namespace Game.Core.Rendering.Islands.Chunks
 
         public IslandStaticBuildingsDrawer(IslandModel island)
         {
-            foreach (var chunk in island.Chunks()) Cache.Add(chunk, new IslandChunkStaticBuildingsDrawer(chunk));
+            foreach (var chunk in island.Chunks()) Cache.Add(chunk, new IslandChunkStaticBuildingsDrawer());
         }
 
         /// <summary>Clears every chunk drawer within a tile of the building's tiles.</summary>

@@ -20,11 +20,10 @@ public sealed class DataSerializers
 }
 
 /// <summary>A save read from disk: its entries by name.</summary>
-public sealed class SavegameReader(string path, IReadOnlyDictionary<string, string> blobs, DataSerializers serializers)
+public sealed class SavegameReader(string path, IReadOnlyDictionary<string, string> blobs)
 {
     public string Path { get; } = path;
     public IReadOnlyDictionary<string, string> Blobs { get; } = blobs;
-    public DataSerializers Serializers { get; } = serializers;
 }
 
 public sealed class SaveFileAccessor(ILogger logger)
@@ -36,7 +35,7 @@ public sealed class SaveFileAccessor(ILogger logger)
     public SavegameReader Read(string path, DataSerializers serializers)
     {
         using var file = File.OpenRead(path);
-        return new SavegameReader(path, ReadBlobsFromZipStream(file, path), serializers);
+        return new SavegameReader(path, ReadBlobsFromZipStream(file, path));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -28,13 +28,11 @@ namespace Game.Interaction
     public sealed class Keybinding(string id, KeySet keys)
     {
         public string Id { get; } = id;
-        public KeySet Keys { get; } = keys;
     }
 
     /// <summary>The input of one frame: which bindings went down, are held or came up.</summary>
     public sealed class InputDownstreamContext(Dictionary<string, Keybinding> bindings)
     {
-        private readonly Dictionary<string, Keybinding> _bindings = bindings;
         private readonly HashSet<string> _active = new(), _activated = new(), _deactivated = new();
 
         public float2 CursorPosition { get; private set; }

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
 
-    public enum KeyCode { None, Escape, Mouse0, Mouse1 }
+    public enum KeyCode { None, Mouse0 }
 
     public class Object
     {

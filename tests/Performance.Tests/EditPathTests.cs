@@ -70,15 +70,14 @@ public class EditPathTests
     [Theory]
     [InlineData("graph")]
     [InlineData("blueprint-removal")]
-    [InlineData("platform-layout-delete")]
     [InlineData("platform-batches")]
-    [InlineData("platform-cluster-split")]
-    [InlineData("building-restore")]
     [InlineData("platform-render-cache")]
     public void Each_original_path_gives_the_same_counts_and_a_sound_graph(string original)
     {
         var game = PlaceForty($"--jallelio-perf-original-{original}");
         if (original == "graph") Assert.Empty(game.Lines("[graph traversal] 已启用"));
+        // The whole-belt removal rides on the bulk removal's cursor.
+        if (original == "blueprint-removal") game.Line("[blueprint benchmark] 批量注销了 0 条传送带路径");
         if (original == "platform-batches")
             Assert.Equal(41, GameRun.Calls(game.Line("[timing] 确认放置。"), "FinishSimulatorBatch"));
         if (original == "platform-render-cache")

@@ -85,7 +85,7 @@ internal sealed class LoadBenchmark : IDisposable
             // More than one blueprint is accepted only together with the preview-only flag.
             if (blueprintPaths.Length > 1 &&
                 !Environment.GetCommandLineArgs()
-                    .Contains("--jallelio-perf-preview-only", StringComparer.Ordinal))
+                    .Contains(BlueprintBenchmark.PreviewOnlyArgument, StringComparer.Ordinal))
                 throw new ArgumentException("测多个蓝图时需启用近景预览采样。");
             // The save check needs exactly one save and no blueprints, because it appends its own
             // two saves to reload.

@@ -139,7 +139,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
         Logger.LogInfo(
             "Shapez 2 " + Application.version + ". 开始接入性能测点。");
         string[] arguments = Environment.GetCommandLineArgs();
-        bool imposterEditDetails = arguments.Contains(
+        bool editDetails = arguments.Contains(
             "--jallelio-perf-edit-details", StringComparer.Ordinal);
 
         HashSet<Assembly> gameAssemblies = [];
@@ -149,7 +149,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
                 $"{target.Type}.{target.Method}/{target.Parameters}";
             // This relies on the declaration order of Stage: ExecuteActions and every stage
             // declared after it are patched only when --jallelio-perf-edit-details is passed.
-            if (target.Stage >= Stage.ExecuteActions && !imposterEditDetails)
+            if (target.Stage >= Stage.ExecuteActions && !editDetails)
             {
                 continue;
             }
@@ -207,7 +207,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
 
         // Opt-in on any game version, unlike the replacements below, which need the exact version
         // string.
-        if (arguments.Contains("--jallelio-perf-light-preview",
+        if (arguments.Contains(LargeBlueprintPreview.Argument,
                 StringComparer.Ordinal))
         {
             try
@@ -225,7 +225,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
         // The replacements below are enabled only on this exact version string. Other versions get
         // the timing probes, plus any opt-in switches, only.
         if (Application.version == "1.2.0-rc3" && !arguments.Contains(
-                "--jallelio-perf-original-graph",
+                ClearTraversalSet.DisableArgument,
                 StringComparer.Ordinal))
         {
             try
@@ -244,7 +244,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
         // considered only when on-demand reading is not attempted, and it does not act as a
         // fallback when on-demand installation throws.
         if (Application.version == "1.2.0-rc3" && !arguments.Contains(
-                "--jallelio-perf-original-blueprint-library",
+                OnDemandBlueprintLibrary.DisableArgument,
                 StringComparer.Ordinal))
         {
             try
@@ -259,7 +259,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
             }
         }
         else if (arguments.Contains(
-                "--jallelio-perf-parallel-blueprint-parsing",
+                ParallelBlueprintParsing.Argument,
                 StringComparer.Ordinal))
         {
             try
@@ -276,7 +276,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
 
         if (Application.version == "1.2.0-rc3")
         {
-            if (!arguments.Contains("--jallelio-perf-original-blueprint-removal",
+            if (!arguments.Contains(BlueprintRemoval.DisableArgument,
                     StringComparer.Ordinal))
             {
                 try
@@ -293,14 +293,14 @@ public sealed class PerformancePlugin : BaseUnityPlugin
             }
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-conveyor-removal",
+                    ConveyorPathRemoval.DisableArgument,
                     StringComparer.Ordinal))
             {
                 InstallPatch(ConveyorPathRemoval.Install, "整条传送带批量拆除");
             }
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-platform-render-cache",
+                    PlatformRenderInvalidation.DisableArgument,
                     StringComparer.Ordinal))
             {
                 try
@@ -317,7 +317,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
             }
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-save-compression",
+                    SaveCompression.DisableArgument,
                     StringComparer.Ordinal))
             {
                 InstallPatch(SaveCompression.Install, "存档快速压缩");
@@ -328,14 +328,14 @@ public sealed class PerformancePlugin : BaseUnityPlugin
             InstallPatch(PendingSaveOnExit.Install, "退出时等待已提交的保存");
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-load-batches",
+                    WorldLoadBatches.DisableArgument,
                     StringComparer.Ordinal))
             {
                 InstallPatch(WorldLoadBatches.Install, "读档和预测模拟合批");
             }
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-platform-preview",
+                    PlatformFootprintPreview.DisableArgument,
                     StringComparer.Ordinal))
             {
                 InstallPatch(
@@ -343,7 +343,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
             }
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-clipboard-paste",
+                    ClipboardBlueprintLoad.DisableArgument,
                     StringComparer.Ordinal))
             {
                 InstallPatch(
@@ -363,7 +363,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
             }
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-signal-building-changes",
+                    SignalBuildingChanges.DisableArgument,
                     StringComparer.Ordinal))
             {
                 InstallPatch(
@@ -371,7 +371,7 @@ public sealed class PerformancePlugin : BaseUnityPlugin
             }
 
             if (!arguments.Contains(
-                    "--jallelio-perf-original-platform-batches",
+                    PlatformBuildingBatches.DisableArgument,
                     StringComparer.Ordinal))
             {
                 InstallPatch(PlatformBuildingBatches.Install, "平台建筑合批");

@@ -404,16 +404,15 @@ internal sealed class BlueprintBenchmark {
 
     private void SetUpCursor(Viewport viewport, IEntityPlacer placer) {
         if (placer is not ModularEntityPlacer<FlatPlacementData> modular ||
-            _runner.CurrentBlueprintOrDefault() is not AnnotatedIslandBlueprint) {
+            _runner.CurrentBlueprintOrDefault() is not AnnotatedIslandBlueprint annotated) {
             throw new InvalidOperationException("本次采样需要平台蓝图。");
         }
-        var annotated = (AnnotatedIslandBlueprint)_runner.CurrentBlueprintOrDefault();
         if (_checkPlatformWarning) CheckPlatformWarning(annotated.IslandBlueprint);
         if (_previewOnly) {
             var island = annotated.IslandBlueprint;
             // Under these entry and building limits the whole blueprint counts as one chunk, and
             // every building is expected to draw in detail.
-            var singleChunk = island.Entries.Length <= 16 && island.BuildingCount <= 2504;
+            var singleChunk = island.Entries.Length <= PlatformDetailPreview.CompactPlatforms && island.BuildingCount <= PlatformDetailPreview.CompactBuildings;
             var sample = island.Entries.First(entry => entry.BuildingBlueprint is not null);
             var sampleBuildings = sample.BuildingBlueprint.BuildingCount;
             if (_checkDetails && !singleChunk) {
@@ -422,8 +421,8 @@ internal sealed class BlueprintBenchmark {
                     // The sample becomes the largest entry with 1 to 1000 buildings. An oversized
                     // first sample is replaced by any entry in range. For example, a first sample
                     // of 1500 followed by entries of 300 and 800 ends with 800.
-                    if (count > 0 && count <= 1000 &&
-                        (sampleBuildings > 1000 || count > sampleBuildings)) {
+                    if (count > 0 && count <= PlatformDetailPreview.HoverBuildings &&
+                        (sampleBuildings > PlatformDetailPreview.HoverBuildings || count > sampleBuildings)) {
                         sample = entry;
                         sampleBuildings = count;
                     }
@@ -439,7 +438,7 @@ internal sealed class BlueprintBenchmark {
                                   .ToGlobal(ref sampleTransform) - ScriptedCursor.Anchor;
                 // If no entry has 1000 buildings or fewer, no detail drawing is expected.
                 _expectedDetails = singleChunk ? island.BuildingCount
-                    : sampleBuildings <= 1000 ? sampleBuildings : 0;
+                    : sampleBuildings <= PlatformDetailPreview.HoverBuildings ? sampleBuildings : 0;
                 _cursor.DetailOffset = sampleLocal;
                 _cursor.DetailSample = new PlatformDetailPreview.PreviewSample();
                 PlatformDetailPreview.BenchmarkSample = _cursor.DetailSample;

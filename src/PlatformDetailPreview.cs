@@ -27,9 +27,9 @@ internal static class PlatformDetailPreview
     /// 150 ms in Stopwatch ticks. With a frequency of 10,000,000 Hz this is 1,500,000.
     /// </summary>
     private static readonly long QuietTicks = Stopwatch.Frequency * 150L / 1000L;
-    private const int CompactPlatforms = 16;
-    private const int CompactBuildings = 2504;
-    private const int HoverBuildings = 1000;
+    internal const int CompactPlatforms = 16;
+    internal const int CompactBuildings = 2504;
+    internal const int HoverBuildings = 1000;
     private const int MaximumBuildingLod = 3;
     /// <summary>
     /// Squared screen distance, so moves of up to 2 units still count as the cursor resting.

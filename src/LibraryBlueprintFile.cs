@@ -140,11 +140,10 @@ internal sealed class LibraryBlueprintFile : IAnnotatedBlueprint, IBlueprint, IE
 
     internal Task<BlueprintCandidate> Prepare(out string metadata, out int version)
     {
-        string content;
         var source = File.ReadAllText(Entry.SourcePath);
         // Reading and disassembly run on the calling thread and throw there. Only deserialization
         // runs on the thread pool, so metadata and version are set before the task starts.
-        if (!_importer.Disassembler.TryDisassembleBlueprint(source, out content, out metadata, out version,
+        if (!_importer.Disassembler.TryDisassembleBlueprint(source, out var content, out metadata, out version,
                 out var exception))
             throw exception;
         var deserializer = _importer.Deserializer;
@@ -168,15 +167,15 @@ internal sealed class LibraryBlueprintFile : IAnnotatedBlueprint, IBlueprint, IE
         var total = Stopwatch.StartNew();
         if (!_importer.Migrator.TryMigrate(candidate, out var exception) ||
             !_importer.Sanitizer.TrySanitize(candidate, ref exception)) throw exception;
-        // platformMs covers only migration and sanitizing. The logged total also includes writing
+        // migrationMs covers only migration and sanitizing. The logged total also includes writing
         // and publishing.
-        var platformMs = total.Elapsed.TotalMilliseconds;
+        var migrationMs = total.Elapsed.TotalMilliseconds;
         // Unreadable metadata does not fail the import; empty metadata is used instead.
         if (!_importer.Deserializer.TryDeserializeMetadata(metadata, out var importedMetadata, out var metadataException))
             importedMetadata = EmptyBlueprintMetadata.Instance;
         var loaded = PlatformBlueprintWriter.Write(_importer.Writer, candidate, importedMetadata);
         Publish(loaded, version);
-        _log.LogInfo($"[blueprint library] 主线程生成蓝图用时 {total.Elapsed.TotalMilliseconds:F2} 毫秒，其中迁移与校验 {platformMs:F2} 毫秒。{Entry.Title}");
+        _log.LogInfo($"[blueprint library] 主线程生成蓝图用时 {total.Elapsed.TotalMilliseconds:F2} 毫秒，其中迁移与校验 {migrationMs:F2} 毫秒。{Entry.Title}");
         return loaded;
     }
 

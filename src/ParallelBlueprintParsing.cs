@@ -32,12 +32,12 @@ namespace Shapez2Performance
             var scan = AccessTools.DeclaredMethod(typeof(BlueprintLibrary), "TryScanDirectory",
                 new[] { typeof(string), typeof(int), typeof(BlueprintLibraryFolder).MakeByRefType() })
                 ?? throw new MissingMethodException(nameof(BlueprintLibrary), "TryScanDirectory");
-            var disassemble = AccessTools.DeclaredMethod(typeof(BlueprintDeserializer), "TryDeserialize",
+            var deserialize = AccessTools.DeclaredMethod(typeof(BlueprintDeserializer), "TryDeserialize",
                 new[] { typeof(string), typeof(BlueprintCandidate), typeof(BlueprintException).MakeByRefType() })
                 ?? throw new MissingMethodException(nameof(BlueprintDeserializer), "TryDeserialize");
 
             _log = log;
-            harmony.Patch(disassemble, prefix: new HarmonyMethod(typeof(ParallelBlueprintParsing),
+            harmony.Patch(deserialize, prefix: new HarmonyMethod(typeof(ParallelBlueprintParsing),
                 nameof(UsePreparedContent)));
             harmony.Patch(scan, prefix: new HarmonyMethod(typeof(ParallelBlueprintParsing), nameof(Prepare)),
                 finalizer: new HarmonyMethod(typeof(ParallelBlueprintParsing), nameof(Restore)));
@@ -83,14 +83,14 @@ namespace Shapez2Performance
 
                 var prepared = new PreparedDirectory((BlueprintDeserializer)___BlueprintImporter.Deserializer);
                 Parallel.ForEach(serializedContent, new ParallelOptions { MaxDegreeOfParallelism = MaxWorkers },
-                    serializedContent =>
+                    content =>
                     {
                         var candidate = new BlueprintCandidate(new List<IslandCandidateData>(),
                             new List<BuildingCandidateData>(), GameVersion.LATEST);
                         // Failed parses are not stored; the game then parses that content itself
                         // and reports the error.
-                        if (prepared.Deserializer.TryDeserialize(serializedContent, candidate, out _))
-                            prepared.Candidates.TryAdd(serializedContent, candidate);
+                        if (prepared.Deserializer.TryDeserialize(content, candidate, out _))
+                            prepared.Candidates.TryAdd(content, candidate);
                     });
                 _prepared = prepared;
             }

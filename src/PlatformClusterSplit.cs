@@ -48,9 +48,9 @@ internal static class PlatformClusterSplit
             return;
         }
 
-        // Union-find over update indices. The count tracks how many separate components remain.
+        // Union-find over update indices. components tracks how many separate components remain.
         var parents = new int[order.Count];
-        var count = order.Count;
+        var components = order.Count;
         for (var i = 0; i < order.Count; i++)
         {
             parents[i] = i;
@@ -59,8 +59,8 @@ internal static class PlatformClusterSplit
         for (var i = 0; i < order.Count; i++)
         {
             var node = order[i];
-            // A stale order means updating the original is not safe enough
-            // to optimize. Never rebuild or edit while earning this proof.
+            // A node out of place means the order cannot be trusted, so the cluster is left whole.
+            // Nothing has been changed at this point.
             if (node == null || node.UpdateIndex != i || node.Cluster != cluster)
             {
                 return;
@@ -82,20 +82,20 @@ internal static class PlatformClusterSplit
                     return;
                 }
 
-                var row = Root(parents, i);
-                var otherRow = Root(parents, otherIndex);
-                if (row != otherRow)
+                var root = Root(parents, i);
+                var otherRoot = Root(parents, otherIndex);
+                if (root != otherRoot)
                 {
                     // The lower index always becomes root, so each root is its component's
                     // smallest index and index 0 roots the first component. With 0–1 and 2–3
                     // linked, the roots are 0 and 2.
-                    parents[Math.Max(row, otherRow)] = Math.Min(row, otherRow);
-                    count--;
+                    parents[Math.Max(root, otherRoot)] = Math.Min(root, otherRoot);
+                    components--;
                 }
             }
         }
 
-        if (count == 1)
+        if (components == 1)
         {
             return;
         }
@@ -108,8 +108,8 @@ internal static class PlatformClusterSplit
         order.Clear();
         for (var i = 0; i < nodes.Length; i++)
         {
-            var row = Root(parents, i);
-            (clusters[row] ??= _createCluster(graph, cluster.ClusterTime))
+            var root = Root(parents, i);
+            (clusters[root] ??= _createCluster(graph, cluster.ClusterTime))
                 .AddNodeFast(nodes[i]);
         }
 

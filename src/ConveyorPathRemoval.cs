@@ -46,9 +46,9 @@ internal static class ConveyorPathRemoval
             Dictionary<GlobalTileCoordinate, ConnectableConveyorSimulation>>("PathByPosition");
         _getPaths = system => pathField(system);
         var owner = typeof(ConveyorPathRemoval);
-        var targets = new[]
+        var targets = new (System.Reflection.MethodInfo Target, string? Prefix, string? Transpiler, string? Finalizer)[]
         {
-            (Method(typeof(Simulator), nameof(Simulator.TerminateBuildingOffer)), null as string, nameof(UsePathRemoval), null as string),
+            (Method(typeof(Simulator), nameof(Simulator.TerminateBuildingOffer)), null, nameof(UsePathRemoval), null),
             (Method(typeof(Map), nameof(Map.DeleteIsland)), nameof(Begin), nameof(FinishBeforeIslandEvent), nameof(End)),
             (Method(typeof(Simulator), nameof(Simulator.TryFindTileSimulation)), nameof(FlushBeforeLookup), null, null),
             (Method(typeof(MapLayout), nameof(MapLayout.AddBuilding)), nameof(FlushBeforeAdd), null, null)
@@ -58,17 +58,17 @@ internal static class ConveyorPathRemoval
         try
         {
             foreach (var target in targets)
-                harmony.Patch(target.Item1,
-                    prefix: target.Item2 is null ? null : new HarmonyMethod(owner, target.Item2),
-                    transpiler: target.Item3 is null ? null : new HarmonyMethod(owner, target.Item3),
-                    finalizer: target.Item4 is null ? null : new HarmonyMethod(owner, target.Item4));
+                harmony.Patch(target.Target,
+                    prefix: target.Prefix is null ? null : new HarmonyMethod(owner, target.Prefix),
+                    transpiler: target.Transpiler is null ? null : new HarmonyMethod(owner, target.Transpiler),
+                    finalizer: target.Finalizer is null ? null : new HarmonyMethod(owner, target.Finalizer));
         }
         catch
         {
             foreach (var target in targets)
-                foreach (var name in new[] { target.Item2, target.Item3, target.Item4 })
+                foreach (var name in new[] { target.Prefix, target.Transpiler, target.Finalizer })
                     if (name is not null)
-                        harmony.Unpatch(target.Item1, Method(owner, name));
+                        harmony.Unpatch(target.Target, Method(owner, name));
             throw;
         }
     }
@@ -210,7 +210,7 @@ internal static class ConveyorPathRemoval
                 _paths.Add(path, deferredPath);
                 _system = system;
             }
-            (_deferred ??= new())!.Add((deferredPath, building));
+            (_deferred ??= new()).Add((deferredPath, building));
             deferredPath.Count++;
             return true;
         }

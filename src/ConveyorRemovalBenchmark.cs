@@ -58,9 +58,9 @@ internal static class ConveyorRemovalBenchmark
         ShapeSlot(firstEnd).Item = item;
         ShapeSlot(secondEnd).Item = item;
         ShapeSlot(destination).Item = item;
-        var configurationDeletion = new ActionModifyIsland(map, player, new ActionModifyIsland.Payload(deletions, false, false));
+        var deletion = new ActionModifyIsland(map, player, new ActionModifyIsland.Payload(deletions, false, false));
         var paths = ConveyorPathRemoval.BatchedPaths;
-        Execute(configurationDeletion, out var configurationRestoration);
+        Execute(deletion, out var restoration);
         var batched = ConveyorPathRemoval.BatchedPaths - paths;
         // With the disable argument on the command line nothing may be batched. Otherwise the
         // whole eight-belt path must go in exactly one batched step.
@@ -68,12 +68,12 @@ internal static class ConveyorRemovalBenchmark
         if (batched != (original ? 0 : 1) || simulator.TryFindTileSimulation(in firstEnd, out _))
             throw new InvalidOperationException($"整拆传送带的路径注销记录不符。批量注销 {batched} 条路径。");
         // Undoing must rebuild the 8-belt path with its item.
-        Execute(configurationRestoration, out var fixtures);
+        Execute(restoration, out var redeletion);
         VerifyPath(firstEnd, 8);
         VerifySlot(firstEnd, item);
         // Deleting the restored platforms again frees chunk row +2 before DeletesFor creates new
         // fillers there for the second platform.
-        Execute(fixtures, out _);
+        Execute(redeletion, out _);
         var removalBatched = ConveyorPathRemoval.BatchedPaths;
         // The second run reaches the spare platform, so it must not be batched. Only its tiles on
         // the removed platform go, and the rest must remain as a 3-belt path still holding its

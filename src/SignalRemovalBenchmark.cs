@@ -20,7 +20,7 @@ internal static class SignalRemovalBenchmark
         var origin = new GlobalChunkCoordinate(256, 256, 0); var transform = new GlobalChunkTransform(origin, GridRotation.NoRotate);
         // First throws when no single-chunk building platform has tiles (3,6) to (5,6) buildable
         // and without notches.
-        var platform = mode.Islands.AllDefinitions.First(definition => definition.CustomData.Has<CanHoldBuildingsIslandTag>() && definition.Layout.GetChunkPositions().Count == 1 && definition.Layout.GetChunkPositions()[0].Equals(ChunkVector.Zero) && IsFreshPlatform(new IslandLayoutQuery(definition, transform, (int)mode.MaxBuildingLayer)));
+        var platform = mode.Islands.AllDefinitions.First(definition => definition.CustomData.Has<CanHoldBuildingsIslandTag>() && definition.Layout.GetChunkPositions().Count == 1 && definition.Layout.GetChunkPositions()[0].Equals(ChunkVector.Zero) && IsFreshPlatform(new IslandLayoutQuery(definition, transform, mode.MaxBuildingLayer)));
         var created = map.CreateIsland(platform, transform, null);
         var wire = mode.Buildings.WireForward;
         var junctions = wire.CustomData.Get<IBuildingConnectorData>().BuildingConnectorsOfType<BuildingSignalJunction>();

@@ -27,7 +27,7 @@ internal static class LargeBlueprintPreview
         // aborts installation.
         var starter = typeof(GameSessionOrchestrator).Assembly.GetType("BlueprintStarter")
             ?? throw new TypeLoadException("BlueprintStarter");
-        var prepare = AccessTools.DeclaredMethod(starter, "StartBlueprintPlacement",
+        var start = AccessTools.DeclaredMethod(starter, "StartBlueprintPlacement",
                           new[] { typeof(IAnnotatedBlueprint), typeof(GridRotation?) })
             ?? throw new MissingMethodException(starter.FullName, "StartBlueprintPlacement");
         var modify = AccessTools.DeclaredMethod(typeof(EntityPlacementRunner), nameof(EntityPlacementRunner.ModifyLayoutWithPlacementData),
@@ -38,7 +38,7 @@ internal static class LargeBlueprintPreview
             ?? throw new MissingMethodException(nameof(EntityPlacementRunner), nameof(EntityPlacementRunner.StopPlacement));
         harmony.Patch(modify, prefix: new HarmonyMethod(typeof(LargeBlueprintPreview), nameof(StagePrediction)));
         harmony.Patch(stop, postfix: new HarmonyMethod(typeof(LargeBlueprintPreview), nameof(ClearPlacer)));
-        harmony.Patch(prepare, postfix: new HarmonyMethod(typeof(LargeBlueprintPreview), nameof(ObserveBlueprint)));
+        harmony.Patch(start, postfix: new HarmonyMethod(typeof(LargeBlueprintPreview), nameof(ObserveBlueprint)));
         log.LogInfo($"[light preview] 已启用。平台蓝图达到 {LargeBlueprintBuildingCount} 座建筑时，预览期间暂停预测物品流动。");
     }
 

@@ -172,14 +172,14 @@ namespace Shapez2Performance {
             _log = log;
             Type library = typeof(BlueprintLibrary);
             Type hud = typeof(HUDBlueprintLibrary);
-            MethodInfo entries = Method(typeof(BlueprintsToolbarBuilder), "BuildSlotsForBlueprintEntry");
+            MethodInfo buildSlots = Method(typeof(BlueprintsToolbarBuilder), "BuildSlotsForBlueprintEntry");
             // These are resolved at install, so a missing game method fails here rather than
             // during play.
             _setRoot = AccessTools.MethodDelegate<Action<BlueprintLibrary, BlueprintLibraryFolder>>(Method(library, "set_RootEntry"), null, true);
             _restoreToolbar = AccessTools.MethodDelegate<Action<BlueprintLibrary>>(Method(library, "DeserializeBlueprintToolbarUnsafe"), null, true);
             _rerender = AccessTools.MethodDelegate<Action<HUDBlueprintLibrary>>(Method(hud, "Rerender"), null, true);
-            _buildToolbar = AccessTools.MethodDelegate<Action<BlueprintsToolbarBuilder, IParentToolbarElement, IEnumerable<IBlueprintLibraryEntry>, bool, bool>>(entries, null, true);
-            (MethodInfo Target, string Patch)[] reloads = [
+            _buildToolbar = AccessTools.MethodDelegate<Action<BlueprintsToolbarBuilder, IParentToolbarElement, IEnumerable<IBlueprintLibraryEntry>, bool, bool>>(buildSlots, null, true);
+            (MethodInfo Target, string Patch)[] prefixes = [
                 (Method(hud, "Run"), nameof(Initialize)),
                 (Method(hud, "Show"), nameof(Open)),
                 (Method(hud, "Hide"), nameof(CancelPendingPlacement)),
@@ -199,7 +199,7 @@ namespace Shapez2Performance {
                 (Method(typeof(HUDEditBlueprintLibraryEntryDialog), "UpdateFolderDropdown"), nameof(IndexForEditDialog)),
                 (Method(typeof(HUDEditBlueprintLibraryEntryDialog), "HandleSaveAs"), nameof(IndexForEditDialog)),
                 (Method(typeof(BlueprintLibraryEntry), "get_BlueprintIcon"), nameof(ReadIcon)),
-                (entries, nameof(DeferToolbarFolder)),
+                (buildSlots, nameof(DeferToolbarFolder)),
                 (Method(typeof(GroupToolbarElement), "get_IsUnlocked"), nameof(AllowToolbarFolderSelection)),
                 (Method(typeof(GroupToolbarElement), "Select"), nameof(OpenToolbarFolder)),
                 (Method(AccessTools.TypeByName("BlueprintStarter") ?? throw new TypeLoadException("BlueprintStarter"), "StartBlueprintPlacement"), nameof(SelectBlueprint))
@@ -208,7 +208,7 @@ namespace Shapez2Performance {
             MethodInfo showUnlistedFolder = Method(typeof(OnDemandBlueprintLibrary), nameof(ShowUnlistedFolderIcon));
             int patched = 0;
             try {
-                foreach ((MethodInfo target, string patch) in reloads) {
+                foreach ((MethodInfo target, string patch) in prefixes) {
                     harmony.Patch(target, prefix: new HarmonyMethod(typeof(OnDemandBlueprintLibrary), patch));
                     patched++;
                 }
@@ -218,7 +218,7 @@ namespace Shapez2Performance {
                 // leaves no partial patch set. The RebuildView postfix is applied last and so
                 // never needs removing.
                 for (int i = 0; i < patched; i++) {
-                    harmony.Unpatch(reloads[i].Target, Method(typeof(OnDemandBlueprintLibrary), reloads[i].Patch));
+                    harmony.Unpatch(prefixes[i].Target, Method(typeof(OnDemandBlueprintLibrary), prefixes[i].Patch));
                 }
                 throw;
             }

@@ -296,14 +296,14 @@ internal static class PlatformFootprintPreview
     private static void ConfigurePlatformPlacer(IAnnotatedBlueprint __0, IEntityPlacer __result, IInteractionMode ___InteractionMode)
     {
         // 只处理岛屿蓝图的模块化放置器。
-        if (__0 is not AnnotatedIslandBlueprint || __result is not ModularEntityPlacer<FlatPlacementData> island) return;
-        var research = PlatformPreviewResearch.Attach(___InteractionMode, island);
+        if (__0 is not AnnotatedIslandBlueprint || __result is not ModularEntityPlacer<FlatPlacementData> placer) return;
+        var research = PlatformPreviewResearch.Attach(___InteractionMode, placer);
         // Inserted at position 0, ahead of the trackers already on the placer.
-        island.InsertTracker(new ObservePreviewClick(research), 0);
-        var refresh = island.PlacementProcessors.FirstOrDefault(processor => processor is IReplacementRulesProcessor);
-        if (refresh is not null) island.ReplaceProcessor<IReplacementRulesProcessor>(new ReplacementOnConfirm(refresh));
+        placer.InsertTracker(new ObservePreviewClick(research), 0);
+        var replacement = placer.PlacementProcessors.FirstOrDefault(processor => processor is IReplacementRulesProcessor);
+        if (replacement is not null) placer.ReplaceProcessor<IReplacementRulesProcessor>(new ReplacementOnConfirm(replacement));
         // 邻接路径升级处理器在大预览时延后到确认后执行。
-        var processors = Processors(island);
+        var processors = Processors(placer);
         for (var index = 0; index < processors.Count; ++index)
         {
             var processor = processors[index];
